@@ -10,7 +10,7 @@ sed 's/"true"/"false"/' src/hyper_security_server/web.config > "$sub/web.config"
 PORT=$port FASTCGI_PORT=$((port + 1)) APPLICATIONS="/:src/hyper_security_server,/sub:$sub" setsid ./start.sh > "$sub/server.log" 2>&1 &
 server=$!
 trap 'kill -- -$server; rm -rf "$sub"' EXIT
-for i in $(seq 120); do curl -sf -o /dev/null $base/securityserver/ && break; sleep 1; done
+for i in $(seq 300); do curl -sf -o /dev/null $base/securityserver/ && break; sleep 1; done
 
 passed=0
 failed=0
