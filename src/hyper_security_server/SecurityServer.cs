@@ -274,7 +274,7 @@ namespace hyper
       return System.Web.HttpUtility.HtmlEncode(text);
     }
 
-    string eacapeJSonString(string text)
+    string escapeJSonString(string text)
     {
       var sb = new System.Text.StringBuilder();
       for (int i = 0; i != text.Length; ++i)
@@ -349,7 +349,7 @@ namespace hyper
         r.Write("\n  \"");
         r.Write(tag);
         r.Write("\": \"");
-        r.Write(eacapeJSonString(value));
+        r.Write(escapeJSonString(value));
         r.Write('"');
         addComma = true;
       }
