@@ -90,12 +90,12 @@ namespace hyper
 
       if (!active.HasValue)
       {
-        return new SecurityCode(SecurityCode.Type.Session, null, null, "Missing or illegal value for web.config configuration option \"issue_debug_security_code\"");
+        return new SecurityCode(SecurityCode.Type.Session, null, null, "Missing or illegal value for web.config configuration option \"securityserver_issue_demo_code\"");
       }
 
       if (!active.Value)
       {
-        return new SecurityCode(SecurityCode.Type.Session, null, null, "The web.config configuration option \"issue_debug_security_code\" does not allow security codes");
+        return new SecurityCode(SecurityCode.Type.Session, null, null, "The web.config configuration option \"securityserver_issue_demo_code\" does not allow security codes");
       }
 
       var session = DateTime.UtcNow.Ticks.ToString();
